@@ -1,0 +1,35 @@
+using System.IO;
+using System.Net.Sockets;
+using System.Windows.Forms;
+
+namespace UniversalCommunicationServer
+{
+  /// <summary>
+  /// Farewell message: a fixed 4-byte payload that holds the int 4, little-endian.
+  /// </summary>
+  class MessageGoodBye : Message
+  {
+    public MessageGoodBye()
+    {
+      myPort                = 0;
+      myError               = false;
+      myLastMessage         = true;
+      myDataBuffer          = new byte[4];
+      myMessageLength       = myDataBuffer.Length;
+
+      // The writer fills myDataBuffer in place; the stream is fixed at 4 bytes and cannot grow.
+      MemoryStream lDataStream = new MemoryStream(myDataBuffer);
+      BinaryWriter lDataWriter = new BinaryWriter(lDataStream);
+
+      lDataWriter.Write(4);
+    }
+
+
+    public static void send(Stream aStream, bool aBuffered)
+    {
+      MessageGoodBye lMessage = new MessageGoodBye();
+
+      lMessage.writeToStream(aStream, aBuffered);
+    }
+  }
+}
