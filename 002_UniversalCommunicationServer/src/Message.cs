@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace UniversalCommunicationServer
+{
+    /// <summary>
+    /// One frame: a 7-byte header (the data length as a little-endian Int32, then the port, the
+    /// error flag and the last-message flag, one byte each) followed by the data. The length comes
+    /// first, so that a byte-release word (top bit set) can be told from a header.
+    /// </summary>
+    public class Message
+    {
+        public byte myPort;
+        public bool myError;
+        public bool myLastMessage;
+        public int myMessageLength;
+        public byte[] myDataBuffer;
+
+        public Message()
+        {
+        }
+
+        public Message(int aPort, byte[] aData)
+        {
+            myPort = (byte)aPort;
+            myError = false;
+            myLastMessage = true;
+            myDataBuffer = aData;
+            myMessageLength = aData.Length;
+        }
+
+        private byte[] header()
+        {
+            byte[] lHeader = new byte[7];
+            BitConverter.GetBytes(myMessageLength).CopyTo(lHeader, 0);
+            if (!BitConverter.IsLittleEndian)
+            {
+                Array.Reverse(lHeader, 0, 4);
+            }
+            lHeader[4] = myPort;
+            lHeader[5] = (byte)(myError ? 1 : 0);
+            lHeader[6] = (byte)(myLastMessage ? 1 : 0);
+            return lHeader;
+        }
+
+        /// <summary>
+        /// Writes the frame; false when the stream fails, as when its client has gone.
+        /// </summary>
+        public virtual bool writeToStream(Stream aStream)
+        {
+            try
+            {
+                aStream.Write(header(), 0, 7);
+                aStream.Write(myDataBuffer, 0, myMessageLength);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (ObjectDisposedException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Buffered links (serial and USB) get the whole frame in one write, flushed at once.
+        /// </summary>
+        public bool writeToStream(Stream aStream, bool aBuffered)
+        {
+            if (!aBuffered)
+            {
+                return writeToStream(aStream);
+            }
+            MemoryStream lFrame = new MemoryStream();
+            writeToStream(lFrame);
+            try
+            {
+                aStream.Write(lFrame.GetBuffer(), 0, (int)lFrame.Length);
+                aStream.Flush();
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (ObjectDisposedException)
+            {
+                return false;
+            }
+        }
+
+        private static bool readFully(Stream aStream, byte[] aBuffer, int aCount)
+        {
+            int lRead = 0;
+            while (lRead < aCount)
+            {
+                int lCount = aStream.Read(aBuffer, lRead, aCount - lRead);
+                if (0 >= lCount)
+                {
+                    return false;
+                }
+                lRead += lCount;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Reads exactly one frame; false when the stream ends or fails before a whole frame.
+        /// </summary>
+        public bool readFromStream(Stream aStream)
+        {
+            try
+            {
+                byte[] lHeader = new byte[7];
+                if (!readFully(aStream, lHeader, 7))
+                {
+                    return false;
+                }
+                if (!BitConverter.IsLittleEndian)
+                {
+                    Array.Reverse(lHeader, 0, 4);
+                }
+                myMessageLength = BitConverter.ToInt32(lHeader, 0);
+                myPort = lHeader[4];
+                myError = 0 != lHeader[5];
+                myLastMessage = 0 != lHeader[6];
+                myDataBuffer = new byte[myMessageLength];
+                return readFully(aStream, myDataBuffer, myMessageLength);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (ObjectDisposedException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Sends the frame as one UDP datagram; broadcast addresses are allowed.
+        /// </summary>
+        public virtual bool sendTo(EndPoint aEndPoint)
+        {
+            MemoryStream lFrame = new MemoryStream();
+            writeToStream(lFrame);
+            using (Socket lSocket = new Socket(aEndPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
+            {
+                lSocket.EnableBroadcast = true;
+                return lFrame.Length == lSocket.SendTo(lFrame.ToArray(), aEndPoint);
+            }
+        }
+    }
+}
