@@ -39,11 +39,17 @@ namespace UniversalCommunicationServer
             properties.Add("typeFilterLevel", "Full");
             properties.Add("exclusiveAddressUse", false);
 
+            // The sink providers get only the properties that they know: Mono refuses others.
+            Hashtable formatterProperties = new Hashtable();
+            formatterProperties.Add("typeFilterLevel", "Full");
+
             IpcChannel channel = new IpcChannel(
                     properties,
-                    new BinaryClientFormatterSinkProvider(properties, null),
-                    new BinaryServerFormatterSinkProvider(properties, null));
-            ChannelServices.RegisterChannel(channel, true);
+                    new BinaryClientFormatterSinkProvider(),
+                    new BinaryServerFormatterSinkProvider(formatterProperties, null));
+            // Security where the channel gives it: Mono's IpcChannel is no ISecurableChannel at
+            // run time, though its reference assembly says so (hence the cast to object).
+            ChannelServices.RegisterChannel(channel, (object)channel is ISecurableChannel);
 
             return channel;
         }
