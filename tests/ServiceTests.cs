@@ -15,7 +15,17 @@ namespace UniversalCommunicationServer.Tests
             typeof(UCSService).GetField("serviceState", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, ServiceState.Stopped);
         }
-        public void Start() { OnStart(null); }
+        public void Start()
+        {
+            try
+            {
+                OnStart(null);
+            }
+            catch (System.Runtime.Remoting.RemotingException)
+            {
+                // The process's first OnStart registered the remote object; it stays registered.
+            }
+        }
         public void Stop() { OnStop(); }
     }
 

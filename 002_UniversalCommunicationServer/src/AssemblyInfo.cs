@@ -35,3 +35,4 @@ using System.Runtime.InteropServices;
 
 [assembly: CLSCompliant(true)]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("UniversalCommunicationServer.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("UsmDevice")]
