@@ -41,6 +41,11 @@ namespace UniversalCommunicationServer.Tests
         {
             lock (myLines) { return myLines.Exists(delegate(string l) { return l.Contains(aText); }); }
         }
+        public bool WaitFor(string aText, int aSeconds)
+        {
+            for (int i = 0; i < aSeconds * 10 && !Has(aText); ++i) System.Threading.Thread.Sleep(100);
+            return Has(aText);
+        }
     }
 
     [TestFixture]

@@ -103,6 +103,7 @@ namespace UniversalCommunicationServer
       lClientConnection.OnClientDataReceived    = new TcpClientReceiver.delegateMessage(onClientDataReceived);
       lClientConnection.OnReceiverAborted       = new TcpClientReceiver.delegateBasic(onDisconnected);
       lClientConnection.OnReceiverTerminated    = new TcpClientReceiver.delegateBasic(onReceiverTerminated);
+      lClientConnection.Start();
 
       return lClientConnection;
     }
@@ -204,7 +205,12 @@ namespace UniversalCommunicationServer
 
       resetTestValues();
       lClientConnection.receiveDoTerminate(onClientConnectionTerminated);
-      // When the receiver has already aborted, terminate goes straight to receiverTerminated.
+      // Once its client has left, the connection listens again, so a terminate first aborts the
+      // accepter.
+      lOk &= wait(Callback.connectAborted, 1, false);
+
+      resetTestValues();
+      lClientConnection.receiveAccepterAborted();
       lOk &= wait(Callback.receiverTerminated, 1, false);
       lOk &= testTerminatePart2(lClientConnection);
 
