@@ -33,16 +33,13 @@ namespace UniversalCommunicationServer
 
         private byte[] header()
         {
-            byte[] lHeader = new byte[7];
-            BitConverter.GetBytes(myMessageLength).CopyTo(lHeader, 0);
-            if (!BitConverter.IsLittleEndian)
-            {
-                Array.Reverse(lHeader, 0, 4);
-            }
-            lHeader[4] = myPort;
-            lHeader[5] = (byte)(myError ? 1 : 0);
-            lHeader[6] = (byte)(myLastMessage ? 1 : 0);
-            return lHeader;
+            MemoryStream lHeader = new MemoryStream(7);
+            BinaryWriter lWriter = new BinaryWriter(lHeader);
+            lWriter.Write(myMessageLength);
+            lWriter.Write(myPort);
+            lWriter.Write(myError);
+            lWriter.Write(myLastMessage);
+            return lHeader.ToArray();
         }
 
         /// <summary>
@@ -120,14 +117,11 @@ namespace UniversalCommunicationServer
                 {
                     return false;
                 }
-                if (!BitConverter.IsLittleEndian)
-                {
-                    Array.Reverse(lHeader, 0, 4);
-                }
-                myMessageLength = BitConverter.ToInt32(lHeader, 0);
-                myPort = lHeader[4];
-                myError = 0 != lHeader[5];
-                myLastMessage = 0 != lHeader[6];
+                BinaryReader lReader = new BinaryReader(new MemoryStream(lHeader));
+                myMessageLength = lReader.ReadInt32();
+                myPort = lReader.ReadByte();
+                myError = lReader.ReadBoolean();
+                myLastMessage = lReader.ReadBoolean();
                 myDataBuffer = new byte[myMessageLength];
                 return readFully(aStream, myDataBuffer, myMessageLength);
             }
