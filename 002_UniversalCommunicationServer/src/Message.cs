@@ -31,26 +31,30 @@ namespace UniversalCommunicationServer
             myMessageLength = aData.Length;
         }
 
-        private byte[] header()
+        private byte[] frame()
         {
-            MemoryStream lHeader = new MemoryStream(7);
-            BinaryWriter lWriter = new BinaryWriter(lHeader);
+            MemoryStream lFrame = new MemoryStream(7 + myMessageLength);
+            BinaryWriter lWriter = new BinaryWriter(lFrame);
             lWriter.Write(myMessageLength);
             lWriter.Write(myPort);
             lWriter.Write(myError);
             lWriter.Write(myLastMessage);
-            return lHeader.ToArray();
+            lWriter.Write(myDataBuffer, 0, myMessageLength);
+            return lFrame.ToArray();
         }
 
         /// <summary>
-        /// Writes the frame; false when the stream fails, as when its client has gone.
+        /// False when the stream fails, as when its client has gone.
         /// </summary>
-        public virtual bool writeToStream(Stream aStream)
+        private static bool write(Stream aStream, byte[] aFrame, bool aFlush)
         {
             try
             {
-                aStream.Write(header(), 0, 7);
-                aStream.Write(myDataBuffer, 0, myMessageLength);
+                aStream.Write(aFrame, 0, aFrame.Length);
+                if (aFlush)
+                {
+                    aStream.Flush();
+                }
                 return true;
             }
             catch (IOException)
@@ -63,8 +67,14 @@ namespace UniversalCommunicationServer
             }
         }
 
+        public virtual bool writeToStream(Stream aStream)
+        {
+            return write(aStream, frame(), false);
+        }
+
         /// <summary>
-        /// Buffered links (serial and USB) get the whole frame in one write, flushed at once.
+        /// Goes through the virtual writeToStream, so that MessageGeneric's payload is flushed first;
+        /// buffered links (serial and USB) get the whole frame in one write, flushed at once.
         /// </summary>
         public bool writeToStream(Stream aStream, bool aBuffered)
         {
@@ -74,20 +84,7 @@ namespace UniversalCommunicationServer
             }
             MemoryStream lFrame = new MemoryStream();
             writeToStream(lFrame);
-            try
-            {
-                aStream.Write(lFrame.GetBuffer(), 0, (int)lFrame.Length);
-                aStream.Flush();
-                return true;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-            catch (ObjectDisposedException)
-            {
-                return false;
-            }
+            return write(aStream, lFrame.ToArray(), true);
         }
 
         private static bool readFully(Stream aStream, byte[] aBuffer, int aCount)
@@ -140,12 +137,11 @@ namespace UniversalCommunicationServer
         /// </summary>
         public virtual bool sendTo(EndPoint aEndPoint)
         {
-            MemoryStream lFrame = new MemoryStream();
-            writeToStream(lFrame);
+            byte[] lFrame = frame();
             using (Socket lSocket = new Socket(aEndPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
             {
                 lSocket.EnableBroadcast = true;
-                return lFrame.Length == lSocket.SendTo(lFrame.ToArray(), aEndPoint);
+                return lFrame.Length == lSocket.SendTo(lFrame, aEndPoint);
             }
         }
     }
