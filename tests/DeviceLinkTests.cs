@@ -36,7 +36,16 @@ namespace UniversalCommunicationServer.Tests
 
         public void Send(Message aMessage) { aMessage.writeToStream(myLink.GetStream()); }
 
-        public void Leave() { myLink.Close(); }
+        /// Ends its sending side, as a device that leaves.
+        public void Leave() { myLink.Client.Shutdown(SocketShutdown.Send); }
+
+        /// True when the service has closed its end of the link too.
+        public bool Left()
+        {
+            try { return 0 == myLink.GetStream().Read(new byte[1], 0, 1); }
+            catch (IOException) { return false; }
+            finally { myLink.Close(); }
+        }
 
         public void Dispose()
         {
@@ -233,6 +242,7 @@ namespace UniversalCommunicationServer.Tests
             Thread.Sleep(500);
             myDevice.Leave();
             WaitFor(ServiceState.Stopped);
+            Assert.IsTrue(myDevice.Left(), "the service kept its end of the link");
             Assert.IsFalse(lClient.GetStream().Read(new byte[1], 0, 1) > 0);
             Assert.IsFalse(Listens(10));
             Assert.IsFalse(Listens(11));

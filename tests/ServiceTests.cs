@@ -76,6 +76,10 @@ namespace UniversalCommunicationServer.Tests
                 Assert.Less((DateTime.Now - lStart).TotalSeconds, 20);
             }
             Assert.AreEqual(ServiceState.End, UCSService.ServiceState);
+            // A timer tick that comes after the stop does nothing.
+            typeof(UCSService).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(lService, new object[] { lService });
+            Assert.AreEqual(ServiceState.End, UCSService.ServiceState);
         }
     }
 }

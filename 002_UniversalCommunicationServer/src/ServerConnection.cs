@@ -166,6 +166,18 @@ namespace UniversalCommunicationServer
         
         public void stateConnectedOnServerDisconnected(evServerDisconnected aEvent)
         {
+            // The device has gone, so this end of the link is closed too: a reconnect can then
+            // open the serial port again.
+            if (myServerClient != null)
+            {
+                myServerClient.Close();
+                myServerClient = null;
+            }
+            else
+            {
+                myServerStream.Close();
+            }
+            myServerStream = null;
             // Connections are shut down one at a time: only the first entry gets a terminate
             // request, and each termination event starts the next in
             // stateTerminateClientConnection. The break must stay, because terminating all of them

@@ -140,10 +140,12 @@ namespace UniversalCommunicationServer
 				} // switch
 			} // lock(...
 
-			// Waits at most 20 s for OnServerTerminated. The connection is dropped either way.
-			eventTerminateServer.WaitOne(TimeSpan.FromSeconds(20), false);
-
-			myServerConnection = null;
+			// Waits at most 20 s for OnServerTerminated. After a timeout the connection is kept, so
+			// that its late callbacks still end the shutdown.
+			if (eventTerminateServer.WaitOne(TimeSpan.FromSeconds(20), false))
+			{
+				myServerConnection = null;
+			} // if
 		} // OnStop()
 
 		public static void ManageService(String[] args)
@@ -156,8 +158,10 @@ namespace UniversalCommunicationServer
 
 		private void timer1_Tick(Object sender)
 		{
-			// A tick that finds the previous tick still running is skipped.
-			if (Monitor.TryEnter(timer1))
+			// A tick that finds the previous tick still running is skipped, and so is a tick that
+			// comes after OnStop has dropped the timer.
+			System.Threading.Timer timer = timer1;
+			if (null != timer && Monitor.TryEnter(timer))
 			{
 				try
 				{
@@ -165,7 +169,7 @@ namespace UniversalCommunicationServer
 				}
 				finally
 				{
-					Monitor.Exit(timer1);
+					Monitor.Exit(timer);
 				} // try/finally
 			} // if
 		} // timer1_Tick()
