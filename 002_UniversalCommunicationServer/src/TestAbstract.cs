@@ -181,16 +181,24 @@ namespace UniversalCommunicationServer
     /// </summary>
     protected bool wait(Callback aCallback, int aId, bool aTcpClient, Message aMessage)
     {
-      if (!wait(aCallback, aId, aTcpClient) || null == myMessage
-        || aMessage.myPort != myMessage.myPort || aMessage.myError != myMessage.myError
-        || aMessage.myLastMessage != myMessage.myLastMessage
-        || aMessage.myMessageLength != myMessage.myMessageLength)
+      return wait(aCallback, aId, aTcpClient) && equal(aMessage, myMessage);
+    }
+
+    /// <summary>
+    /// True when aReceived has the port, flags, length and bytes of aMessage.
+    /// </summary>
+    protected static bool equal(Message aMessage, Message aReceived)
+    {
+      if (null == aReceived
+        || aMessage.myPort != aReceived.myPort || aMessage.myError != aReceived.myError
+        || aMessage.myLastMessage != aReceived.myLastMessage
+        || aMessage.myMessageLength != aReceived.myMessageLength)
       {
         return false;
       }
       for (int i = 0; i < aMessage.myMessageLength; ++i)
       {
-        if (aMessage.myDataBuffer[i] != myMessage.myDataBuffer[i])
+        if (aMessage.myDataBuffer[i] != aReceived.myDataBuffer[i])
         {
           return false;
         }

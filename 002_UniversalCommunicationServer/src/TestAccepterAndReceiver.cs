@@ -150,9 +150,14 @@ namespace UniversalCommunicationServer
         sleep(500);
 
         resetTestValues();
-        // The client is not kept; only the accept on the server side is being checked.
-        new TcpClient("localhost", cPort);
+        // Only the accept on the server side is being checked; both ends are closed after it.
+        TcpClient lTcpClient = new TcpClient("localhost", cPort);
         lOk &= wait(Callback.clientAccepted, 1, true);
+        lTcpClient.Close();
+        if (null != myTcpClient)
+        {
+          myTcpClient.Close();
+        }
       }
 
       lTcpListener.Stop();
@@ -219,6 +224,8 @@ namespace UniversalCommunicationServer
       lTcpClientAccepter.receiveDoTerminate(onAccepterTerminated);
       lOk &= wait(Callback.accepterTerminated, 1, false);
 
+      lServerTcpClient.Close();
+
       return lOk;
     }
 
@@ -265,6 +272,9 @@ namespace UniversalCommunicationServer
       resetTestValues();
       lTcpClientAccepter.receiveDoTerminate(onAccepterTerminated);
       lOk &= wait(Callback.accepterTerminated, 1, false);
+
+      lTcpClient.Close();
+      lTcpClientServer.Close();
 
       return lOk;
     }

@@ -161,7 +161,7 @@ namespace UniversalCommunicationServer
       resetTestValues();
       // Connects to port 58101, where the connection is expected to be listening after
       // construction.
-      new TcpClient("localhost", 58101);
+      TcpClient lTcpClient = new TcpClient("localhost", 58101);
       lOk &= wait(Callback.connected, 1, true);
       // Hands the accepted socket over as if the accepter callback had delivered it.
       lClientConnection.receiveConnected(myTcpClient);
@@ -178,6 +178,7 @@ namespace UniversalCommunicationServer
       lClientConnection.receiveReceiverAborted();
       lOk &= wait(Callback.receiverTerminated, 1, false);
       lOk &= testTerminatePart2(lClientConnection);
+      lTcpClient.Close();
 
       return lOk;
     }

@@ -270,7 +270,7 @@ namespace UniversalCommunicationServer
 
       Message lMessageRecieve = new Message();
       // Blocks until the forwarded message arrives; if nothing is relayed the test hangs here.
-      lMessageRecieve.readFromStream(lTcpClientClient.GetStream());
+      lOk &= lMessageRecieve.readFromStream(lTcpClientClient.GetStream()) && equal(lMessage, lMessageRecieve);
 
       // Close port - wait for port closed
       sleep(1000);
@@ -294,6 +294,7 @@ namespace UniversalCommunicationServer
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
+      lTcpClientClient.Close();
 
       return lOk;
     }
@@ -335,8 +336,12 @@ namespace UniversalCommunicationServer
       lMessage = new Message(0, new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x00 });
       lMessage.writeToStream(lTcpClientClient.GetStream());
 
+      // The link's first frame is the connection's GetOpenPorts; the relayed message follows,
+      // wrapped in a message for port 15.
       Message lMessageRecieve = new Message();
-      lMessageRecieve.readFromStream(myTcpClientTestServer.GetStream());
+      lOk &= lMessageRecieve.readFromStream(myTcpClientTestServer.GetStream());
+      lOk &= lMessageRecieve.readFromStream(myTcpClientTestServer.GetStream()) && 15 == lMessageRecieve.myPort
+        && equal(lMessage, new MessageMessage(lMessageRecieve).Message);
 
       // Close port - wait for port closed
       sleep(1000);
@@ -360,6 +365,7 @@ namespace UniversalCommunicationServer
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
+      lTcpClientClient.Close();
 
       return lOk;
     }
@@ -417,6 +423,7 @@ namespace UniversalCommunicationServer
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
+      lTcpClientClient.Close();
 
       return lOk;
     }
