@@ -149,10 +149,10 @@ namespace UniversalCommunicationServer.Tests
         }
 
         [Test]
-        public void OpenPortRefusesPortZeroAnd80To88()
+        public void OpenPortRefusesPortZero80To88AndAPortAlreadyOpen()
         {
             connect();
-            foreach (int lPort in new int[] { 0, 80, 88, 79, 89 })
+            foreach (int lPort in new int[] { 0, 80, 88, 79, 79, 89 })
                 myDevice.Send(new MessageOpenPort(lPort));
             // The device's frames are handled in order: once 89 listens, the others are done.
             Connect(89).Close();
@@ -184,6 +184,8 @@ namespace UniversalCommunicationServer.Tests
             TcpClient lClient = Connect(7);
             TcpClient lClient89 = Connect(89);
             Thread.Sleep(500);
+            // A frame for a port that is not open is dropped.
+            myDevice.Send(new Message(4, new byte[] { 9 }));
             myDevice.Send(new Message(7, new byte[] { 1, 2, 3 }));
             Message lMessage = Read(lClient);
             Assert.AreEqual(7, lMessage.myPort);

@@ -105,10 +105,13 @@ namespace UniversalCommunicationServer
                             // requests are dropped silently.
                             if ((0 != port) && ((80 > port) || (88 < port)))
                             {
-                                // Opening a port that is already present fails the assert, and
-                                // Dictionary.Add then throws, so each port must be closed before
-                                // it is opened again.
+                                // Opening a port that is already present fails the assert and is
+                                // dropped, so each port must be closed before it is opened again.
                                 XTrace.Assert(!myClientConnections.ContainsKey(port), "Port {0} is already or still exists", port);
+                                if (myClientConnections.ContainsKey(port))
+                                {
+                                    break;
+                                }
                                 XTrace.ReleaseInfo("Open Port {0}", port);
                                 ClientConnection client = new ClientConnection(port, myServerStream, myServerStreamBuffered);
                                 client.OnAccepterAborted = new TcpClientAccepter.delegateBasic(receiveClientAcceptingAborted);
@@ -153,8 +156,11 @@ namespace UniversalCommunicationServer
             {
                 XTrace.Assert(myClientConnections.ContainsKey(aEvent.myMessage.myPort), "Port {0} not exists", aEvent.myMessage.myPort);
                 // Data for any other port is forwarded to that port's clients; for an unknown port
-                // the indexer throws KeyNotFoundException after the assert.
-                myClientConnections[aEvent.myMessage.myPort].receiveServerDataReceived(aEvent.myMessage);
+                // it is dropped after the assert.
+                if (myClientConnections.ContainsKey(aEvent.myMessage.myPort))
+                {
+                    myClientConnections[aEvent.myMessage.myPort].receiveServerDataReceived(aEvent.myMessage);
+                }
             }
 
             // Exactly one receive is outstanding at a time: the next one is armed only after this
