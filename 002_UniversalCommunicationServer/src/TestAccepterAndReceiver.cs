@@ -154,10 +154,7 @@ namespace UniversalCommunicationServer
         TcpClient lTcpClient = new TcpClient("localhost", cPort);
         lOk &= wait(Callback.clientAccepted, 1, true);
         lTcpClient.Close();
-        if (null != myTcpClient)
-        {
-          myTcpClient.Close();
-        }
+        myTcpClient.Close();
       }
 
       lTcpListener.Stop();
