@@ -8,13 +8,13 @@ namespace UniversalCommunicationServer {
       myPort = 0;
       myError = false;
       myLastMessage = true;
-      // Four bytes hold the single Int32 that BinaryWriter writes, little-endian, so the message
-      // length is 4.
+      // Four bytes hold the id GetOpenPorts, the single Int32 that BinaryWriter writes,
+      // little-endian, so the message length is 4.
       myDataBuffer = new byte[4];
       myMessageLength = myDataBuffer.Length;
       MemoryStream  lStream = new MemoryStream(myDataBuffer);
       BinaryWriter lBinWriter = new BinaryWriter(lStream);
-      lBinWriter.Write(3);
+      lBinWriter.Write((int)MessageId.GetOpenPorts);
     }
     
     public static void send(Stream aStream, bool aBuffered) {

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace UniversalCommunicationServer
 {
   /// <summary>
-  /// Farewell message: a fixed 4-byte payload that holds the int 4, little-endian.
+  /// Farewell message: a fixed 4-byte payload that holds the id GoodBye as an int, little-endian.
   /// </summary>
   class MessageGoodBye : Message
   {
@@ -21,7 +21,7 @@ namespace UniversalCommunicationServer
       MemoryStream lDataStream = new MemoryStream(myDataBuffer);
       BinaryWriter lDataWriter = new BinaryWriter(lDataStream);
 
-      lDataWriter.Write(4);
+      lDataWriter.Write((int)MessageId.GoodBye);
     }
 
 

@@ -6,7 +6,8 @@ namespace UniversalCommunicationServer
 	class MessageOpenPort : Message
 	{
 		/// <summary>
-		/// Eight-byte payload from BinaryWriter: Int32 1, then the port number, both little-endian.
+		/// Eight-byte payload from BinaryWriter: the id OpenPort as an Int32, then the port number, both
+		/// little-endian.
 		/// </summary>
 		public MessageOpenPort(int aPortNumber)
 		{
@@ -20,7 +21,7 @@ namespace UniversalCommunicationServer
 			MemoryStream memoryStream = new MemoryStream(myDataBuffer);
 			BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
 
-			binaryWriter.Write(1);
+			binaryWriter.Write((int)MessageId.OpenPort);
 			binaryWriter.Write(aPortNumber);
 		} // MessageOpenPort()
 	} // class MessageOpenPort

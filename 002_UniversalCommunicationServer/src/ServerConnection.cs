@@ -99,7 +99,7 @@ namespace UniversalCommunicationServer
 
                 switch (cmd)
                 {
-                    case 1:
+                    case (int)MessageId.OpenPort:
                         {
                             // Port 0 and ports 80 through 88 are never opened as listeners; such
                             // requests are dropped silently.
@@ -127,7 +127,7 @@ namespace UniversalCommunicationServer
                             }
                         }
                         break;
-                    case 2:
+                    case (int)MessageId.ClosePort:
                         {
                             if ((0 != port) && ((80 > port) || (88 < port)))
                             {
