@@ -401,9 +401,7 @@ namespace UniversalCommunicationServer
 			// the client.
 			if (89 == aEvent.myMessage.myPort)
 			{
-				MessageMessage messageMessage = new MessageMessage(aEvent.myMessage);
-
-				message = messageMessage.Message;
+				message = new MessageMessage(aEvent.myMessage).Message;
 			}
 			else
 			{

@@ -20,12 +20,11 @@ namespace UniversalCommunicationServer
 
             DeviceManagementApiDeclarations.SP_DEVICE_INTERFACE_DATA deviceInfoData = new DeviceManagementApiDeclarations.SP_DEVICE_INTERFACE_DATA();
             int result = 0;
-            string tmpDevicePathName;
             bool success = false;
 
             // Only present devices exposing this interface class are listed.
             deviceInfoSet = DeviceManagementApiDeclarations.SetupDiGetClassDevs(ref myGuid,
-                                          (string)null, IntPtr.Zero, (int)(DeviceManagementApiDeclarations.DIGCF.DIGCF_PRESENT | DeviceManagementApiDeclarations.DIGCF.DIGCF_DEVICEINTERFACE));
+                                          null, IntPtr.Zero, (int)(DeviceManagementApiDeclarations.DIGCF.DIGCF_PRESENT | DeviceManagementApiDeclarations.DIGCF.DIGCF_DEVICEINTERFACE));
             deviceFound = false;
             listIndex = 0;
             do
@@ -72,8 +71,7 @@ namespace UniversalCommunicationServer
                     {
                         // Find the DevicePathName from the detail data returned (starts at offset 4).
                         IntPtr pDevicePathName = new IntPtr(detailDataBuffer.ToInt64() + 4);
-                        tmpDevicePathName = Marshal.PtrToStringAuto(pDevicePathName);
-                        devicePathName[listIndex] = tmpDevicePathName;
+                        devicePathName[listIndex] = Marshal.PtrToStringAuto(pDevicePathName);
                         deviceFound = true;
 
                     }

@@ -308,8 +308,7 @@ namespace UniversalCommunicationServer
 
                     if (null == myServerStream)
                     {
-                        UsmViaUsb usmViaUsb = new UsmViaUsb();
-                        myServerStream = usmViaUsb;
+                        myServerStream = new UsmViaUsb();
                     }
 
                     // Serial and USB links both use buffered framing, which turns on the size

@@ -78,7 +78,7 @@ namespace UniversalCommunicationServer
 			{
 				string info = string.Format("{0} Terminating: {1}\r\nreason: {2}\r\nStack: {3}",
 					UniversalCommunicationServer.Properties.Resources.ServiceDisplayName, e.IsTerminating, e.ToString(),
-					((Exception)e.ExceptionObject).ToString());
+					e.ExceptionObject.ToString());
 
 				TraceEnvironment.XTrace.ReleaseInfo(info);
 				EventLog.WriteEntry(UniversalCommunicationServer.Properties.Resources.ServiceName, info, EventLogEntryType.Error);
