@@ -43,8 +43,8 @@ namespace UniversalCommunicationServer
 
 		#region events
 		/// <summary>
-		/// Event fired when a AcceptAbort-notification comes in.
-		/// evAcceptAborted
+		/// Event fired when an AccepterAborted-notification comes in.
+		/// evAccepterAborted
 		/// </summary>
 		public class evAccepterAborted
 		{
@@ -205,7 +205,7 @@ namespace UniversalCommunicationServer
 		private class stateAbortAccepter : stateBasic
 		{
 			public override void onAccepterAborted(evAccepterAborted aEvent)
-			{ myContext.stateAbortAccepterOnAccepterAborted(aEvent); } // onAcceptAborted
+			{ myContext.stateAbortAccepterOnAccepterAborted(aEvent); } // onAccepterAborted
 
 			public stateAbortAccepter(ClientConnection aContext)
 				: base(aContext) { }
@@ -215,7 +215,7 @@ namespace UniversalCommunicationServer
 		private class stateAbortReceiver : stateBasic
 		{
 			public override void onReceiverAborted(ClientConnection.evReceiverAborted aEvent)
-			{ myContext.stateAbortReceiverOnReceiverAborted(aEvent); } // onReceiveAborted
+			{ myContext.stateAbortReceiverOnReceiverAborted(aEvent); } // onReceiverAborted
 
 			public stateAbortReceiver(ClientConnection aContext)
 				: base(aContext) { }
@@ -239,7 +239,7 @@ namespace UniversalCommunicationServer
 		private class stateConnected : stateBasic
 		{
 			public override void onClientDataReceived(evClientDataReceived aEvent)
-			{ myContext.stateConnectedOnClientDataReceived(aEvent); } // onDataReceived
+			{ myContext.stateConnectedOnClientDataReceived(aEvent); } // onClientDataReceived
 
 			public override void onReceiverAborted(ClientConnection.evReceiverAborted aEvent)
 			{ myContext.stateConnectedOnReceiverAborted(aEvent); } // onReceiverAborted
@@ -248,7 +248,7 @@ namespace UniversalCommunicationServer
 			{ myContext.stateConnectedOnDoTerminate(aEvent); } // onDoTerminate
 
 			public override void onServerDataReceived(evServerDataReceived aEvent)
-			{ myContext.stateConnectedOnServerDataReceived(aEvent); } // onDataReceived
+			{ myContext.stateConnectedOnServerDataReceived(aEvent); } // onServerDataReceived
 
 			public stateConnected(ClientConnection aContext)
 				: base(aContext)
@@ -270,7 +270,7 @@ namespace UniversalCommunicationServer
 		private class stateTerminateAccepter : stateBasic
 		{
 			public override void onAccepterTerminated(ClientConnection.evAccepterTerminated aEvent)
-			{ myContext.stateTerminateAccepterOnAccepterTerminated(aEvent); } // onAcceptTerminated
+			{ myContext.stateTerminateAccepterOnAccepterTerminated(aEvent); } // onAccepterTerminated
 
 			public stateTerminateAccepter(ClientConnection aContext)
 				: base(aContext)
@@ -365,7 +365,7 @@ namespace UniversalCommunicationServer
 			// Each receive call covers one message, so it is re-armed after every message. Without
 			// this the channel stops reading.
 			myReceiver.receiveDoReceive(myClient, myOnClientDataReceived, myOnReceiverAborted);
-		} // stateConnectedOnDataReceived()
+		} // stateConnectedOnClientDataReceived()
 
 		public void stateConnectedOnDoTerminate(evDoTerminate aEvent)
 		{

@@ -87,10 +87,10 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       // A connection that never connected must still terminate cleanly.
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
@@ -102,7 +102,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -112,7 +112,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Close TCP-client - wait for callback server disconnected
@@ -127,7 +127,7 @@ namespace UniversalCommunicationServer
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
@@ -140,7 +140,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -150,7 +150,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Close TCP-client - wait for callback server disconnected
@@ -159,14 +159,14 @@ namespace UniversalCommunicationServer
 
       // The disconnect is started by ServerConnection itself and must still report
       // serverDisconnected.
-      myServerConnection.receiveDoDisconnectServer();
+      lServerConnection.receiveDoDisconnectServer();
       lOk &= wait(Callback.serverDisconnected, -1, false);
 
       // Terminate client "server" and accepter
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
@@ -179,7 +179,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -189,7 +189,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Open port - wait for port open
@@ -213,14 +213,14 @@ namespace UniversalCommunicationServer
       sleep(1000);
       resetTestValues();
 
-      myServerConnection.receiveDoDisconnectServer();
+      lServerConnection.receiveDoDisconnectServer();
       lOk &= wait(Callback.serverDisconnected, -1, false);
 
       // Terminate client "server" and accepter
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
@@ -233,7 +233,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -243,7 +243,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Open port - wait for port open
@@ -283,14 +283,14 @@ namespace UniversalCommunicationServer
       sleep(1000);
       resetTestValues();
 
-      myServerConnection.receiveDoDisconnectServer();
+      lServerConnection.receiveDoDisconnectServer();
       lOk &= wait(Callback.serverDisconnected, -1, false);
 
       // Terminate client "server" and accepter
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
@@ -304,7 +304,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -314,7 +314,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Open port - wait for port open
@@ -354,14 +354,14 @@ namespace UniversalCommunicationServer
       sleep(1000);
       resetTestValues();
 
-      myServerConnection.receiveDoDisconnectServer();
+      lServerConnection.receiveDoDisconnectServer();
       lOk &= wait(Callback.serverDisconnected, -1, false);
 
       // Terminate client "server" and accepter
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
@@ -375,7 +375,7 @@ namespace UniversalCommunicationServer
     {
       bool lOk = true;
 
-      ServerConnection myServerConnection = new ServerConnection();
+      ServerConnection lServerConnection = new ServerConnection();
 
       // Start server / accepter
       TcpClientAccepter lTcpClientAccepter = new TcpClientAccepter(255, "Test 1");
@@ -385,7 +385,7 @@ namespace UniversalCommunicationServer
 
       // Connect to server - wait for connection
       resetTestValues();
-      myServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
+      lServerConnection.receiveDoConnectServer(onServerConnected, onServerConnectFailed, onServerDisconnected);
       lOk &= wait(Callback.serverConnected, -1, false);
 
       // Open ports - wait for port open
@@ -412,14 +412,14 @@ namespace UniversalCommunicationServer
       sleep(1000);
       resetTestValues();
 
-      myServerConnection.receiveDoDisconnectServer();
+      lServerConnection.receiveDoDisconnectServer();
       lOk &= wait(Callback.serverDisconnected, -1, false);
 
       // Terminate client "server" and accepter
       lTcpClientAccepter.receiveDoTerminate(onClientAccepterTerminated);
 
       resetTestValues();
-      myServerConnection.receiveDoTerminate(onServerConnectionTerminated);
+      lServerConnection.receiveDoTerminate(onServerConnectionTerminated);
       lOk &= wait(Callback.serverConnectionTerminated, -1, false);
 
       lTcpListener.Stop();
