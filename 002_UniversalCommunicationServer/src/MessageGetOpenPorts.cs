@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Sockets;
 
 namespace UniversalCommunicationServer {
   class MessageGetOpenPorts : Message {

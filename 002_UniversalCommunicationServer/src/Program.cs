@@ -1,17 +1,4 @@
 using System;
-using System.Configuration.Install;
-using System.Net.Sockets;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Remoting.Lifetime;
-using System.Runtime.Serialization.Formatters;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
-using Microsoft.Win32;
-using MultiThreading;
 
 namespace UniversalCommunicationServer {
   static class Program {

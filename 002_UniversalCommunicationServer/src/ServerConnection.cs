@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Windows.Forms;
 using System.IO.Ports;
 using TraceEnvironment;
 

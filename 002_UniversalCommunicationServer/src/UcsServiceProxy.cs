@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
 using System.Threading;
-using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Serialization.Formatters;
 using System.Security.Principal;
 using System.ComponentModel;
 
