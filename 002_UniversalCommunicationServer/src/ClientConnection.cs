@@ -452,12 +452,7 @@ namespace UniversalCommunicationServer
 		/// </summary>
 		private void sendHello()
 		{
-			IPAddress ipAddress;
-			IPEndPoint ipEndPoint;
-
-			ipAddress = IPAddress.Parse("127.255.255.255");
-			ipEndPoint = new
-				IPEndPoint(ipAddress, myId + 59100);
+			IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Parse("127.255.255.255"), myId + 59100);
 
 			MessageGeneric.sendTo(MessageId.Hello, ipEndPoint);
 		} // sendHello()
