@@ -149,9 +149,9 @@ namespace UniversalCommunicationServer
 
 		public static void ManageService(String[] args)
 		{
-			using (UCSService uscService = new UCSService())
+			using (UCSService ucsService = new UCSService())
 			{
-				ServiceBase.Run(new ServiceBase[] { uscService });
+				ServiceBase.Run(new ServiceBase[] { ucsService });
 			} // using
 		} // ManageService()
 
