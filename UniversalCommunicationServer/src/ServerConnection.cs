@@ -428,7 +428,7 @@ namespace UniversalCommunicationServer
         /// </summary>
         public ServerConnection()
             :
-            base("class SeverConnection")
+            base("class ServerConnection")
         {
             myClientConnections = new Dictionary<int, ClientConnection>();
             myState = new stateDisconnected(this);
